@@ -5,7 +5,6 @@ using System.Linq;
 using Misc;
 using System.IO;
 using DoubleDataGenerate.Core.Model;
-using Database = FLY.AppHelper.Database;
 using NLog;
 using System.Data;
 using System.Threading.Tasks;
@@ -339,7 +338,10 @@ namespace DoubleDataGenerate.Core
             if (db_DiffDatas.Count() == 0)
                 LastScanDataId = -1;
             else
+            {
                 LastScanDataId = db_DiffDatas.Last().ID1;
+                LastScanDataTime = db_DiffDatas.Last().Time;
+            }
             // The newest stored ID1 decides where to resume. If the local record is ahead of the
             // remote MaxID, the IDs are handled as on a first run, starting at the window's MinID.
             if (LastScanDataId >= 0)
@@ -642,9 +644,9 @@ namespace DoubleDataGenerate.Core
                     B0 = scanDataDiffPack.scanData0.B,
                     Datas0 = Round(scanDataDiffPack.datamix0, 2),
                     Datas1 = Round(scanDataDiffPack.datamix1, 2),
-                    Avg = Round(scanDataDiffPack.datadiff.AverageNoNull(), 2),
-                    Avg0 = Round(scanDataDiffPack.datamix0.AverageNoNull(), 2),
-                    Avg1 = Round(scanDataDiffPack.datamix1.AverageNoNull(), 2),
+                    Avg = Round(Average(scanDataDiffPack.datadiff), 2),
+                    Avg0 = Round(Average(scanDataDiffPack.datamix0), 2),
+                    Avg1 = Round(Average(scanDataDiffPack.datamix1), 2),
                 };
 
                 // Packs whose profile or bolt map was not loaded are skipped. LastScanDataId then
@@ -730,6 +732,7 @@ namespace DoubleDataGenerate.Core
                 sqls.Add(SQLite.SQLiteHelper.GetInsertCommandText(db_DiffData));
 
                 LastScanDataId = lc_DiffData.ID1;
+                LastScanDataTime = lc_DiffData.Time;
             }
             dbModel.sqliteHelper.QueryTranAsync(sqls);
         }

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Reflect_OBJ_INTERFACE;
+using static WSCF.Reflect_OBJ_INTERFACE;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -12,33 +12,6 @@ using WebSocketSharp.Server;
 
 namespace WSCF
 {
-    public class PushAttribute : Attribute
-    {
-        public Type EventArgsType;
-        public string TriggerName;
-        public PushAttribute(Type eventArgsType)
-        {
-            EventArgsType = eventArgsType;
-        }
-        public PushAttribute(Type eventArgsType, string triggerName)
-        {
-            EventArgsType = eventArgsType;
-            TriggerName = triggerName;
-        }
-    }
-    public class CallAttribute : Attribute
-    {
-        public Type ReponseType;
-        public CallAttribute() { }
-        public CallAttribute(Type reponseType)
-        {
-            ReponseType = reponseType;
-        }
-    }
-    public class PropertyPushAttribute : Attribute
-    {
-        public PropertyPushAttribute() { }
-    }
     [JsonObject(MemberSerialization.OptIn)]
     public class FObjServiceClientManager
     {

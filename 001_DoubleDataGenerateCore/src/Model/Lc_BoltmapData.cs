@@ -20,6 +20,6 @@ namespace DoubleDataGenerate.Core.Model
         /// <summary>
         /// Product-edge ranges across the scan; persisted as the string Map column.
         /// </summary>
-        public Range[] Map { get; set; }
+        public Misc.Range[] Map { get; set; }
     }
 }

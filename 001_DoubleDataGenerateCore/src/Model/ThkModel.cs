@@ -8,8 +8,7 @@ namespace DoubleDataGenerate.Core.Model
 {
     #region 轮廓基本
     /// <summary>
-    /// Raises PropertyChanged only if code elsewhere invokes it; the auto properties here never do,
-    /// so bound views won't see edits on their own.
+    /// PropertyChanged is raised by the auto properties as PropertyChanged.Fody weaves them.
     /// </summary>
     [Table("Profile")]
     public class Db_Profile : System.ComponentModel.INotifyPropertyChanged
