@@ -10,9 +10,9 @@ namespace WSCF.Example
     /// Serves a Demo on 127.0.0.1:24001 (and later 24002) and drives a client made by the connection
     /// name "demo" (default/serviceManager.default.json) through WSCF's jobs.
     /// </summary>
-    class Program
+    public class Program
     {
-        static WebSocketServer Serve(int port, Demo demo)
+        public static WebSocketServer Serve(int port, Demo demo)
         {
             var server = new WebSocketServer(IPAddress.Loopback, port);
             server.AddWebSocketService<Reflect_Proxy>("/Demo", proxy => proxy.Init(typeof(IDemo), demo));
@@ -34,7 +34,7 @@ namespace WSCF.Example
             var server = Serve(24001, demo);
 
             var client = new DemoClient(true, "demo");
-            client.PropertyChanged += (s, e) => Console.WriteLine($"  client: {e.PropertyName} changed");
+            client.PropertyChanged += (s, e) => Console.WriteLine($"  client: {e.PropertyName} = {client.GetType().GetProperty(e.PropertyName).GetValue(client)}");
             client.Ticked += (s, e) => Console.WriteLine($"  client: Ticked, Count = {((TickedEventArgs)e).Count}");
 
             Wait(() => $"snapshot on open: Number = {client.Number}, Sub.Text = {client.Sub.Text}", () => client.Number == 1);

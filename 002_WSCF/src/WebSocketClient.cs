@@ -168,7 +168,10 @@ namespace WSCF
         {
             IsConnected = true;
             StopRetry();
-            OnOpen();
+            // websocket-sharp drops a connection whose first message reaches either side while that
+            // side is still opening it (it calls Delegate.BeginInvoke, which .NET does not support),
+            // so OnOpen, which sends, runs a moment later.
+            Task.Delay(100).ContinueWith(t => OnOpen());
         }
 
         private void Ws_OnMessage(object sender, MessageEventArgs e)
