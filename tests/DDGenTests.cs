@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using WebSocketSharp.Server;
 using Xunit;
 
@@ -95,7 +96,7 @@ namespace DoubleDataGenerate.Tests
                     else if (ddGen.SurplusSec == 10 && counting)
                     {
                         counting = false;
-                        System.Threading.Interlocked.Increment(ref polled);
+                        Interlocked.Increment(ref polled);
                     }
                 };
             }
@@ -218,6 +219,11 @@ namespace DoubleDataGenerate.Tests
             Assert.Equal("获取设备1 数据成功, 但没有数据更新", ddGen.Msg);
             Assert.Equal((6, now.AddSeconds(-10)), (ddGen.LastScanDataId, ddGen.LastScanDataTime));
             Assert.Equal(5, DiffRows(5).Item2.Count);
+
+            ddGen.Stop();
+            int surplusSec = ddGen.SurplusSec;
+            Thread.Sleep(1500);
+            Assert.Equal((false, surplusSec), (ddGen.IsRunning, ddGen.SurplusSec));
         }
 
         [Fact]
@@ -227,8 +233,11 @@ namespace DoubleDataGenerate.Tests
             var unreachable = Start(deadAddr, deadAddr);
             var noNewScans = Start(deadAddr, Gauge("old", Profile(1, 20, now), Scan(1, 1, now.AddHours(-1), 20, 0, 100, 1)));
             var slow = Start(deadAddr, Gauge("slow", Profile(1, 20, now), Scan(1, 1, now.AddSeconds(-30), 2.9, 0, 100, 1)));
+            // At 3 m/min device 0 scanned the film 800 s earlier; its only scan is 70 s off that.
+            var noMatch = Start(Gauge("far0", Profile(1, 20, now), Scan(1, 1, now.AddSeconds(-760), 3, 0, 100, 1)),
+                Gauge("far1", Profile(1, 20, now), Scan(1, 1, now.AddSeconds(-30), 3, 0, 100, 1)));
             ddGens.ForEach(d => d.Start());
-            WaitPoll(unreachable, noNewScans, slow);
+            WaitPoll(unreachable, noNewScans, slow, noMatch);
 
             Assert.True(unreachable.IsError);
             Assert.StartsWith("获取设备1 数据异常", unreachable.ErrMsg);
@@ -238,6 +247,8 @@ namespace DoubleDataGenerate.Tests
             // Under MinVelocity the poll ends before it works out the travel time.
             Assert.Equal(TimeSpan.Zero, slow.DistanceTs);
             Assert.Null(slow.Msg);
+            Assert.Equal(800, noMatch.DistanceTs.TotalSeconds, 3);
+            Assert.True(noMatch.IsError);
             var model = new DiffDbModel(DiffDbPath);
             model.Init();
             Assert.Empty(model.TbDiffData.Last(1));
