@@ -26,6 +26,7 @@ namespace DoubleDataGenerate.Tests
         public virtual void Dispose()
         {
             Environment.CurrentDirectory = oldFolder;
+            Directory.Delete(folder, true);
         }
 
         /// <summary>
