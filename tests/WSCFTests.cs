@@ -32,7 +32,7 @@ namespace DoubleDataGenerate.Tests
         {
             demo.Sub.Text = "a";
             var client = new DemoClient(false, Serve(demo));
-            WaitFor(() => client.IsConnected && client.Number == 1);
+            WaitFor(() => client.IsConnected && client.Number == 1 && client.Sub.Text == "a");
             return client;
         }
 
@@ -47,7 +47,7 @@ namespace DoubleDataGenerate.Tests
         public void Open_GetsAllProperties()
         {
             var client = Connect();
-            Assert.Equal("a", client.Sub.Text);
+            Assert.Equal((1, "a"), (client.Number, client.Sub.Text));
         }
 
         [Fact]

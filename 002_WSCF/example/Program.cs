@@ -29,6 +29,8 @@ namespace WSCF.Example
 
         static void Main(string[] args)
         {
+            // Each run starts from default/serviceManager.default.json; Save() below writes serviceManager.json.
+            File.Delete("serviceManager.json");
             var demo = new Demo() { Number = 1 };
             demo.Sub.Text = "hello";
             var server = Serve(24001, demo);
@@ -37,7 +39,7 @@ namespace WSCF.Example
             client.PropertyChanged += (s, e) => Console.WriteLine($"  client: {e.PropertyName} = {client.GetType().GetProperty(e.PropertyName).GetValue(client)}");
             client.Ticked += (s, e) => Console.WriteLine($"  client: Ticked, Count = {((TickedEventArgs)e).Count}");
 
-            Wait(() => $"snapshot on open: Number = {client.Number}, Sub.Text = {client.Sub.Text}", () => client.Number == 1);
+            Wait(() => $"snapshot on open: Number = {client.Number}, Sub.Text = {client.Sub.Text}", () => client.Number == 1 && client.Sub.Text == "hello");
 
             demo.Number = 2;
             demo.Sub.Text = "pushed";

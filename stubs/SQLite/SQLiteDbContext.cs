@@ -1,7 +1,9 @@
 // Stand-in for the maker's SQLite library, which no registry serves: only the members this project calls.
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 
 namespace SQLite
 {
@@ -46,7 +48,7 @@ namespace SQLite
         /// <summary>
         /// The next unused ID; each read takes one.
         /// </summary>
-        public long FreeID => System.Threading.Interlocked.Increment(ref freeID) - 1;
+        public long FreeID => Interlocked.Increment(ref freeID) - 1;
 
         void IDBTable.Init(SQLiteHelper sqliteHelper)
         {
@@ -54,7 +56,7 @@ namespace SQLite
             var columns = SQLiteHelper.GetColumns(typeof(T));
             key = columns.First(c => c.GetCustomAttribute<KeyAttribute>() != null);
             var columnTexts = columns.Select(c => "[" + c.Name + "] " + GetSQLiteType(c) + (c == key ? " PRIMARY KEY" : ""));
-            sqliteHelper.QueryTran(new System.Collections.Generic.List<string>
+            sqliteHelper.QueryTran(new List<string>
             {
                 "CREATE TABLE IF NOT EXISTS " + TableName + " (" + string.Join(",", columnTexts) + ")"
             });
@@ -75,7 +77,7 @@ namespace SQLite
         /// <summary>
         /// The newest n rows, ascending by ID.
         /// </summary>
-        public System.Collections.Generic.List<T> Last(int n)
+        public List<T> Last(int n)
         {
             var dataTable = sqliteHelper.ExecuteReader(
                 "SELECT * FROM (SELECT * FROM " + TableName + " ORDER BY [" + key.Name + "] DESC LIMIT @p0) ORDER BY [" + key.Name + "]", n);
