@@ -16,7 +16,7 @@ namespace DoubleDataGenerate.Tests
     public class DDGenTests : WorkFolder
     {
         const string DiffDbPath = @"D:\flydata\diff_history.sqlite3";
-        readonly DateTime now = DateTime.Now.Date + TimeSpan.FromSeconds((int)DateTime.Now.TimeOfDay.TotalSeconds);
+        readonly DateTime now = new DateTime(DateTime.Now.Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond);
         readonly List<WebSocketServer> servers = new List<WebSocketServer>();
         readonly List<DDGen> ddGens = new List<DDGen>();
 
@@ -35,7 +35,7 @@ namespace DoubleDataGenerate.Tests
         {
             string gaugeFolder = Path.Combine(folder, name);
             Directory.CreateDirectory(gaugeFolder);
-            var model = new ThkDbModel(Path.Combine(gaugeFolder, "history.sqlite3"));
+            var model = Model(gaugeFolder);
             model.Init();
             Add(model, rows);
             int port = FreePort();
