@@ -242,7 +242,7 @@ namespace DoubleDataGenerate.Tests
             Assert.True(unreachable.IsError);
             Assert.StartsWith("获取设备1 数据异常", unreachable.ErrMsg);
             Assert.False(unreachable.IsConnected1);
-            Assert.False(noNewScans.IsError);
+            Assert.False(noNewScans.IsError, noNewScans.ErrMsg);
             Assert.Equal("获取设备1 数据成功, 但没有数据更新", noNewScans.Msg);
             // Under MinVelocity the poll ends before it works out the travel time.
             Assert.Equal(TimeSpan.Zero, slow.DistanceTs);

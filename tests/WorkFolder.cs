@@ -18,6 +18,10 @@ namespace DoubleDataGenerate.Tests
         readonly string oldFolder = Environment.CurrentDirectory;
         protected readonly string folder = Directory.CreateTempSubdirectory("ddgen").FullName;
 
+        // Each running DDGen holds a pool thread in its loop; the servers and clients of a test
+        // share the pool with them.
+        static WorkFolder() => ThreadPool.SetMinThreads(32, 32);
+
         public WorkFolder()
         {
             Environment.CurrentDirectory = folder;
