@@ -99,7 +99,7 @@ namespace DoubleDataGenerate.Tests
             var client = Connect();
             var surplus = new List<int>();
             client.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(client.RetrySurplusSec)) surplus.Add(client.RetrySurplusSec); };
-            int port = int.Parse(servers[0].Port.ToString());
+            int port = servers[0].Port;
             servers[0].Stop();
             WaitFor(() => !client.IsConnected);
             Thread.Sleep(2500);
