@@ -172,8 +172,7 @@ namespace DoubleDataGenerate.Tests
                 Scan(2, 1, now.AddSeconds(-170), 20, 10, 110, 3, 4, 5, 6),
                 Scan(3, 1, now.AddSeconds(-160), 20, 10, 110, 5, 6, 7, 8),
                 Scan(4, 1, now.AddSeconds(-150), 20, 10, 110, 1, 1, 1, 1),
-                Scan(5, 1, now.AddSeconds(-140), 20, 10, 110, 1, 1, 1, 1),
-                Scan(6, 1, now.AddSeconds(-130), 20, 10, 110, 1, 1, 1, 1));
+                Scan(5, 1, now.AddSeconds(-140), 20, 10, 110, 1, 1, 1, 1));
             var ddGen = Start(addr0, addr1);
             ddGen.Start();
             WaitPoll(ddGen);
@@ -212,6 +211,9 @@ namespace DoubleDataGenerate.Tests
             Assert.Equal("生成数据成功，最后一条设备1 ScanData.ID = 6", ddGen.Msg);
             Assert.Equal(new long[] { 1, 2, 4, 5, 6 }, datas.Select(d => d.ID1));
             Assert.Equal(new long[] { 0, 0, 0, 1, 2 }, datas.Select(d => d.ProfileID));
+            // Scans 5 and 6 both match device 0 scan 5, and both rows are lined up alike.
+            Assert.Equal(new long[] { 1, 2, 4, 5, 5 }, datas.Select(d => d.ID0));
+            Assert.All(datas.Skip(3), d => Assert.Equal(new[] { 9.0, 9, 9, double.NaN }, d.Datas));
             Assert.Equal(new[] { 6.0, 10, 10 }, profiles.Select(p => p.Target));
             Assert.Equal(new[] { 1000, 900, 900 }, profiles.Select(p => p.FilmWidth));
 

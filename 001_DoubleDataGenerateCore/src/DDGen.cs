@@ -490,7 +490,8 @@ namespace DoubleDataGenerate.Core
                     }
                 }
 
-                scanDataDiffPacks[i].scanData0 = lc_ScanDatas0[index];
+                // Each pack gets its own copy, as OnPoll_calDiff moves its film edges.
+                scanDataDiffPacks[i].scanData0 = ThkLcAutoMapperProfile.Mapper.Map<Lc_ScanData>(lc_ScanDatas0[index]);
 
                 var datamix0 = CalMix(lc_ScanDatas0, index);
 
@@ -556,8 +557,8 @@ namespace DoubleDataGenerate.Core
                 int center0 = (scanData0.FilmEnd + scanData0.FilmBegin) / 2;
 
                 int offset = center1 - center0;
-                // This changes the device 0 scan object itself, so the saved device 0 data carries
-                // the shifted film edges.
+                // This changes the pack's own copy of the device 0 scan, so another pack matched to
+                // the same scan still finds its unshifted edges.
                 scanDataDiffPacks[i].scanData0.FilmBegin += offset;
                 scanDataDiffPacks[i].scanData0.FilmEnd += offset;
 
