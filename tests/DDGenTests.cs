@@ -238,6 +238,20 @@ namespace DoubleDataGenerate.Tests
             // At 3 m/min device 0 scanned the film 800 s earlier; its only scan is 70 s off that.
             var noMatch = Start(Gauge("far0", Profile(1, 20, now), Scan(1, 1, now.AddSeconds(-760), 3, 0, 100, 1)),
                 Gauge("far1", Profile(1, 20, now), Scan(1, 1, now.AddSeconds(-30), 3, 0, 100, 1)));
+            // A Stop and Start during unreachable's first poll leave one loop, failing once a cycle.
+            int failedPolls = 0;
+            bool restarted = false;
+            unreachable.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName != nameof(DDGen.ErrMsg)) return;
+                if (unreachable.ErrMsg.StartsWith("获取设备1")) Interlocked.Increment(ref failedPolls);
+                else if (!restarted)
+                {
+                    restarted = true;
+                    unreachable.Stop();
+                    unreachable.Start();
+                }
+            };
             ddGens.ForEach(d => d.Start());
             WaitPoll(unreachable, noNewScans, slow, noMatch);
 
@@ -254,6 +268,9 @@ namespace DoubleDataGenerate.Tests
             var model = new DiffDbModel(DiffDbPath);
             model.Init();
             Assert.Empty(model.TbDiffData.Last(1));
+            WaitFor(() => failedPolls >= 2, 15);
+            Thread.Sleep(2000);
+            Assert.Equal(2, failedPolls);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp.Server;
@@ -10,6 +11,29 @@ using Xunit;
 
 namespace DoubleDataGenerate.Tests
 {
+    public interface IWideDemo : IDemo
+    {
+        int Hidden { get; set; }
+    }
+
+    /// <summary>
+    /// A served Demo with a property beyond IDemo, and a client built on a wider interface.
+    /// </summary>
+    public class WideDemo : Demo
+    {
+        public int Hidden { get; set; }
+    }
+
+    public class WideDemoClient : DemoClient, IWideDemo
+    {
+        protected override System.Type InterfaceType => typeof(IWideDemo);
+        public int Hidden { get; set; }
+
+        public WideDemoClient(string addr) : base(false, addr)
+        {
+        }
+    }
+
     public class WSCFTests : WorkFolder
     {
         readonly List<WebSocketServer> servers = new List<WebSocketServer>();
@@ -73,6 +97,18 @@ namespace DoubleDataGenerate.Tests
         }
 
         [Fact]
+        public void SetProperty_ReachesOnlyTheServedInterface()
+        {
+            var wide = new WideDemo() { Number = 1 };
+            var client = new WideDemoClient(Serve(wide));
+            WaitFor(() => client.IsConnected && client.Number == 1);
+            client.Hidden = 5;
+            client.Number = 2;
+            WaitFor(() => wide.Number == 2);
+            Assert.Equal(0, wide.Hidden);
+        }
+
+        [Fact]
         public void Call_GetsTheTypedReply()
         {
             var client = Connect();
@@ -122,7 +158,7 @@ namespace DoubleDataGenerate.Tests
         }
 
         [Fact]
-        public void ClientManager_ConnectsByName_ReConnectsEveryClientOfAName_Saves()
+        public void ClientManager_ConnectsByName_ReConnectsEveryClientOfAName_Saves_DisposeClosesForGood()
         {
             var demoB = new Demo() { Number = 2 };
             string addrA = Serve(demo), addrB = Serve(demoB);
@@ -140,6 +176,16 @@ namespace DoubleDataGenerate.Tests
             FObjServiceClientManager.Instance.ReConnect("b", addrC);
             WaitFor(() => clientsB.All(c => c.Number == 3));
             Assert.Equal(1, clientA.Number);
+
+            // A disposed client stays closed, and its proxy lets go of the served object.
+            var sessions = servers[0].WebSocketServices["/Demo"].Sessions;
+            var ticked = typeof(Demo).GetField(nameof(Demo.Ticked), BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.NotNull(ticked.GetValue(demo));
+            clientA.Dispose();
+            WaitFor(() => sessions.Count == 0);
+            Assert.Null(ticked.GetValue(demo));
+            Thread.Sleep(6000);
+            Assert.Equal(0, sessions.Count);
 
             FObjServiceClientManager.Instance.Save();
             var saved = JObject.Parse(File.ReadAllText("serviceManager.json"))["ConnAddrs"];

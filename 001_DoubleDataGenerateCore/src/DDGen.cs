@@ -104,8 +104,6 @@ namespace DoubleDataGenerate.Core
         DiffDbModel dbModel;
         CancellationTokenSource cancellationTokenSource;
         string commandText;
-        CancellationTokenSource executeReaderCancellation;
-        ExecuteReaderReponse executeReaderReponse;
         private string ConnectString => "Data Source=" + dbpath + ";Version=3;";
         #endregion
 
@@ -177,10 +175,12 @@ namespace DoubleDataGenerate.Core
             IsRunning = true;
             cancellationTokenSource = new CancellationTokenSource();
             // The loop counts down 10 s, publishing SurplusSec, and then polls. A failed poll is
-            // logged and the loop keeps going; only cancellation ends it.
+            // logged and the loop keeps going; only cancellation ends it. The loop keeps its own
+            // token, so a Start after Stop does not keep it going beside the new one.
+            var cancellationToken = cancellationTokenSource.Token;
             Task.Factory.StartNew(() =>
             {
-                while (!cancellationTokenSource.IsCancellationRequested)
+                while (!cancellationToken.IsCancellationRequested)
                 {
                     int len = 10;
                     for (int i = 0; i < len; i++)
@@ -189,9 +189,9 @@ namespace DoubleDataGenerate.Core
                         try
                         {
                             // Cancelling the token during the wait ends the background task.
-                            Task.Delay(1000, cancellationTokenSource.Token).Wait();
+                            Task.Delay(1000, cancellationToken).Wait();
                         }
-                        catch (TaskCanceledException)
+                        catch (AggregateException)
                         {
                             return;
                         }
@@ -218,7 +218,10 @@ namespace DoubleDataGenerate.Core
         /// </summary>
         private async Task<System.Data.DataTable> ExecuteReader(RemoteSQLite.SQLiteRemoteServiceClient sQLiteRemoteService, string commandText)
         {
-            executeReaderCancellation = new CancellationTokenSource();
+            // Each query has its own wait and reply, so a late reply to a timed-out query cannot
+            // end a later query's wait or stand in for its reply.
+            var executeReaderCancellation = new CancellationTokenSource();
+            ExecuteReaderReponse executeReaderReponse = null;
             sQLiteRemoteService.ExecuteReader(ConnectString, commandText, timeOutMs, (asyncContext, retData) =>
             {
                 executeReaderReponse = retData as ExecuteReaderReponse;
@@ -499,6 +502,13 @@ namespace DoubleDataGenerate.Core
             }
 
             scanDataDiffPacks.RemoveAll(sddp => sddp.scanData0 == null);
+            if (scanDataDiffPacks.Count == 0)
+            {
+                IsError = true;
+                ErrMsg = "获取设备0 数据异常:没有时间匹配的数据";
+                logger.Error(ErrMsg);
+                return false;
+            }
             return true;
         }
 

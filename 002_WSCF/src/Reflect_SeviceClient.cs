@@ -43,6 +43,9 @@ namespace WSCF
 
         public Reflect_SeviceClient(string serverName, bool isByConnName, string addrOrConnName) : base(serverName)
         {
+            // The tables are filled before Init starts connecting on another thread, so an early
+            // message finds them ready.
+            init();
             if (!isByConnName)
             {
                 Init(addrOrConnName);
@@ -51,13 +54,13 @@ namespace WSCF
             {
                 InitByConnName(addrOrConnName);
             }
-            // Init starts connecting on another thread before these tables are filled, so an early
-            // message may find them still empty.
-            init();
         }
 
         void init()
         {
+            // Without an interface there is nothing to register; the handlers check for null.
+            if (InterfaceType == null)
+                return;
             InitPropertyChanged();
             InitPropertyPush();
             InitEventPush();
@@ -101,8 +104,6 @@ namespace WSCF
 
         void InitPropertyPush()
         {
-            // InterfaceType is used without a null check here, so a subclass that leaves it null
-            // fails in the constructor.
             List<Type> types = new List<Type>();
             types.Add(InterfaceType);
             types.AddRange(InterfaceType.GetInterfaces());
@@ -397,9 +398,9 @@ namespace WSCF
                         {
                             throw new Exception(reponse.name + " 异常！！！应该有回调");
                         }
-                        // Call(name) and Call(name, params) register a null delegate, so a reply
-                        // to one of them throws here and its entry is never removed.
-                        anyMethodInvoke.asyncDelegate.Invoke(anyMethodInvoke.asyncContext, retD);
+                        // Call(name) and Call(name, params) register a null delegate: their reply
+                        // only removes the entry.
+                        anyMethodInvoke.asyncDelegate?.Invoke(anyMethodInvoke.asyncContext, retD);
                         anyMethodInvokes.Remove(anyMethodInvoke);
                         break;
                     }

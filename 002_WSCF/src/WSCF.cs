@@ -123,8 +123,12 @@ namespace WSCF
                 string json = JsonConvert.SerializeObject(this, Formatting.Indented);
                 File.WriteAllText(filename, json);
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                // The caller learns that the settings were not saved.
+                logger.Error(ex);
+                throw;
+            }
         }
 
 
@@ -293,6 +297,9 @@ namespace WSCF
                     }
                 };
                 eventInfo.AddEventHandler(obj, anyEvent.eventHandler);
+                DisposeActions.Add(new DisposeAction((_obj) => {
+                    eventInfo.RemoveEventHandler(_obj, anyEvent.eventHandler);
+                }, obj));
                 anyEvents.Add(anyEvent);
             }
         }
@@ -464,7 +471,8 @@ namespace WSCF
                     ignoreSet = true;
                     try
                     {
-                        string jsontext = pkgData.data.ToString();
+                        // Only the interface's properties are set, as only its methods are called.
+                        string jsontext = new JObject(((JObject)pkgData.data).Properties().Where(p => properties.Contains(p.Name))).ToString();
                         JsonConvert.PopulateObject(jsontext, obj);
                     }
                     finally

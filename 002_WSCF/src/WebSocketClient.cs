@@ -84,12 +84,18 @@ namespace WSCF
             retry_timer_ing = true;
             // Retries only after the countdown reaches zero. The timer ticks each second so
             // RetrySurplusSec can be shown counting down.
-            if (UpdateRetryStatus())
+            try
             {
-                Retry();
-                ws.Connect();
+                if (UpdateRetryStatus())
+                {
+                    Retry();
+                    ws.Connect();
+                }
             }
-            retry_timer_ing = false;
+            finally
+            {
+                retry_timer_ing = false;
+            }
         }
 
         /// <summary>
@@ -117,10 +123,12 @@ namespace WSCF
             }
             else
             {
-                // Only the OnMessage handler is removed. OnOpen and OnClose stay attached to the
-                // old socket, so its close event still runs Ws_OnClose and starts a retry.
+                // The old socket's handlers are removed once it is closed, so a late event of its
+                // own cannot mark the client disconnected or start a retry on the new socket.
                 ws.Close();
                 ws.OnMessage -= Ws_OnMessage;
+                ws.OnOpen -= Ws_OnOpen;
+                ws.OnClose -= Ws_OnClose;
                 ws = new WebSocket("ws://" + addr + "/" + ServerName);
                 ws.OnMessage += Ws_OnMessage;
                 ws.OnOpen += Ws_OnOpen;
@@ -187,6 +195,10 @@ namespace WSCF
         public void Dispose()
         {
             ws.Close();
+            // Ws_OnClose, or a failed connect before it, has a retry counting down; a disposed client
+            // stays closed.
+            StopRetry();
+            StopPing();
             FObjServiceClientManager.Instance.ObjClientDisponse(this);
 
 
