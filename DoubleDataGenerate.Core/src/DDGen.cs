@@ -216,13 +216,13 @@ namespace DoubleDataGenerate.Core
         /// so reaching the catch block means a reply arrived, while a delay that runs out means a
         /// timeout.
         /// </summary>
-        private async Task<System.Data.DataTable> ExecuteReader(RemoteSQLite.SQLiteRemoteServiceClient sQLiteRemoteService, string commandText)
+        private async Task<System.Data.DataTable> ExecuteReader(RemoteSQLite.SQLiteRemoteServiceClient sqliteRemoteService, string commandText)
         {
             // Each query has its own wait and reply, so a late reply to a timed-out query cannot
             // end a later query's wait or stand in for its reply.
             var executeReaderCancellation = new CancellationTokenSource();
             ExecuteReaderReponse executeReaderReponse = null;
-            sQLiteRemoteService.ExecuteReader(ConnectString, commandText, timeOutMs, (asyncContext, retData) =>
+            sqliteRemoteService.ExecuteReader(ConnectString, commandText, timeOutMs, (asyncContext, retData) =>
             {
                 executeReaderReponse = retData as ExecuteReaderReponse;
                 executeReaderCancellation.Cancel();
@@ -250,12 +250,12 @@ namespace DoubleDataGenerate.Core
         /// Wraps ExecuteReader so that failures and empty results both set ErrMsg and return null
         /// instead of throwing.
         /// </summary>
-        private async Task<System.Data.DataTable> ExecuteReader2(RemoteSQLite.SQLiteRemoteServiceClient sQLiteRemoteService, string commandText, string msg)
+        private async Task<System.Data.DataTable> ExecuteReader2(RemoteSQLite.SQLiteRemoteServiceClient sqliteRemoteService, string commandText, string msg)
         {
             DataTable dataTable;
             try
             {
-                dataTable = await ExecuteReader(sQLiteRemoteService, commandText);
+                dataTable = await ExecuteReader(sqliteRemoteService, commandText);
             }
             catch (Exception e)
             {
@@ -575,11 +575,11 @@ namespace DoubleDataGenerate.Core
                 // One data point covers 10 film positions here. A centre offset of 27 moves
                 // datamix0 by 3 points, and Math.Round uses banker's rounding, so an offset of 25
                 // moves it by 2.
-                int offset_spont = (int)Math.Round(offset / 10.0);
+                int offset_points = (int)Math.Round(offset / 10.0);
                 double[] datamix0 = scanDataDiffPacks[i].datamix0;
                 // The result is resized to the device 1 length, so CalDiff can index both arrays
                 // by the same position. Points shifted in from outside the data become NaN.
-                scanDataDiffPacks[i].datamix0 = Move(datamix0, offset_spont, scanDataDiffPacks[i].datamix1.Count());
+                scanDataDiffPacks[i].datamix0 = Move(datamix0, offset_points, scanDataDiffPacks[i].datamix1.Count());
 
                 scanDataDiffPacks[i].datadiff = CalDiff(scanDataDiffPacks[i].datamix1, scanDataDiffPacks[i].datamix0);
             }
@@ -838,18 +838,18 @@ namespace DoubleDataGenerate.Core
         /// </summary>
         double[] Move(double[] datas_org, int offset, int size)
         {
-            double[] datas_spont = new double[size];
-            for(int i =0; i < datas_spont.Count(); i++)
+            double[] datas_moved = new double[size];
+            for(int i =0; i < datas_moved.Count(); i++)
             {
                 int index = i - offset;
                 if (index < 0)
-                    datas_spont[i] = double.NaN;
+                    datas_moved[i] = double.NaN;
                 else if (index >= datas_org.Count())
-                    datas_spont[i] = double.NaN;
+                    datas_moved[i] = double.NaN;
                 else
-                    datas_spont[i] = datas_org[index];
+                    datas_moved[i] = datas_org[index];
             }
-            return datas_spont;
+            return datas_moved;
         }
 
         /// <summary>

@@ -277,9 +277,9 @@ namespace WSCF
             if (propertyInfo.GetCustomAttribute<JsonIgnoreAttribute>() != null)
                 return;
             string parentPath = subProperties[sender];
-            string[] parentPattterns = parentPath.Split(new char[] { '.' });
+            string[] parentNames = parentPath.Split(new char[] { '.' });
             // Split always returns at least one element, so this check never returns.
-            if (parentPattterns.Count() == 0)
+            if (parentNames.Count() == 0)
                 return;
             var kvalue = propertyInfo.GetValue(sender);
           
@@ -294,11 +294,11 @@ namespace WSCF
             // The dotted path is wrapped from the innermost segment outward. For a path "A.B" and
             // a changed property X, the result is {"A":{"B":{"X":value}}}.
             JObject tmp = null;
-            for (int i = 0; i < parentPattterns.Count(); i++)
+            for (int i = 0; i < parentNames.Count(); i++)
             {
-                int idx = parentPattterns.Count() - 1 - i;
+                int idx = parentNames.Count() - 1 - i;
                 tmp = new JObject();
-                tmp.Add(parentPattterns[idx], sendObj);
+                tmp.Add(parentNames[idx], sendObj);
                 sendObj = tmp;
 
             }

@@ -501,7 +501,7 @@ namespace WSCF
                         }
                         else if (string.Compare(parameterName, Reflect_OBJ_INTERFACE.asyncContext, true) == 0)
                         {
-                            parameters[i] = new CC()
+                            parameters[i] = new CallContext()
                             {
                                 methodName = rd.name,
                                 guid = pkgData.guid
@@ -529,14 +529,14 @@ namespace WSCF
             return interfaceType.GetInterfaces().Any(t => t.GetMethods().Any(m => m.Name == name));
         }
 
-        class CC
+        class CallContext
         {
             public string methodName;
             public string guid;
         }
         void asyncDelegate(object asyncContext, object retData)
         {
-            CC cc = (CC)asyncContext;
+            CallContext cc = (CallContext)asyncContext;
 
             Reflect_OBJ_INTERFACE.ReflectData rd = new Reflect_OBJ_INTERFACE.ReflectData()
             {
