@@ -36,9 +36,7 @@ namespace WSCF
 
 
             ping_timer = new Timer();
-            // This sets AutoReset on retry_timer, not ping_timer. The ping timer keeps its default
-            // AutoReset of true.
-            retry_timer.AutoReset = true;
+            ping_timer.AutoReset = true;
             ping_timer.Interval = 1000 * 10;
             ping_timer.Elapsed += Ping_timer_Elapsed;
 
