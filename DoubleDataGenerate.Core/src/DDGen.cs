@@ -293,12 +293,10 @@ namespace DoubleDataGenerate.Core
             // Device 1 is read first because its new scans define the time window, and the
             // upstream device 0 is then searched around that window shifted back by the travel
             // time.
-            bool ret = await OnPoll_getScanData1();
-            if (!ret)
+            if (!await OnPoll_getScanData1())
                 return;
 
-            ret = await OnPoll_getScanData0();
-            if (!ret)
+            if (!await OnPoll_getScanData0())
                 return;
 
             OnPoll_calDiff();
@@ -402,11 +400,10 @@ namespace DoubleDataGenerate.Core
                 if (scanData.ID <= LastScanDataId)
                     break;
 
-                var datamix1 = CalMix(lc_ScanDatas1, index);
                 var scanDataDiffPack = new ScanDataDiffPack()
                 {
                     scanData1 = scanData,
-                    datamix1 = datamix1,
+                    datamix1 = CalMix(lc_ScanDatas1, index),
                 };
                 scanDataDiffPacks.Add(scanDataDiffPack);
             }
@@ -496,9 +493,7 @@ namespace DoubleDataGenerate.Core
                 // Each pack gets its own copy, as OnPoll_calDiff moves its film edges.
                 scanDataDiffPacks[i].scanData0 = ThkLcAutoMapperProfile.Mapper.Map<Lc_ScanData>(lc_ScanDatas0[index]);
 
-                var datamix0 = CalMix(lc_ScanDatas0, index);
-
-                scanDataDiffPacks[i].datamix0 = datamix0;
+                scanDataDiffPacks[i].datamix0 = CalMix(lc_ScanDatas0, index);
             }
 
             scanDataDiffPacks.RemoveAll(sddp => sddp.scanData0 == null);
@@ -576,10 +571,9 @@ namespace DoubleDataGenerate.Core
                 // datamix0 by 3 points, and Math.Round uses banker's rounding, so an offset of 25
                 // moves it by 2.
                 int offset_points = (int)Math.Round(offset / 10.0);
-                double[] datamix0 = scanDataDiffPacks[i].datamix0;
                 // The result is resized to the device 1 length, so CalDiff can index both arrays
                 // by the same position. Points shifted in from outside the data become NaN.
-                scanDataDiffPacks[i].datamix0 = Move(datamix0, offset_points, scanDataDiffPacks[i].datamix1.Count());
+                scanDataDiffPacks[i].datamix0 = Move(scanDataDiffPacks[i].datamix0, offset_points, scanDataDiffPacks[i].datamix1.Count());
 
                 scanDataDiffPacks[i].datadiff = CalDiff(scanDataDiffPacks[i].datamix1, scanDataDiffPacks[i].datamix0);
             }

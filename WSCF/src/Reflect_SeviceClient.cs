@@ -250,7 +250,7 @@ namespace WSCF
             if (kvalue == null)
                 sendObj.Add(e.PropertyName, null);
             else
-                sendObj.Add(e.PropertyName, JToken.FromObject(kvalue)); ;
+                sendObj.Add(e.PropertyName, JToken.FromObject(kvalue));
             PkgData pkgData = new PkgData(PkgName.CALL_SetProperty,
                  Guid.NewGuid().ToString(),
                  sendObj);

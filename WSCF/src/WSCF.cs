@@ -442,8 +442,7 @@ namespace WSCF
         protected override void OnMessage(MessageEventArgs e)
         {
             if (!e.IsText) return;
-            string json = e.Data;
-            var pkgData = JsonConvert.DeserializeObject<Reflect_OBJ_INTERFACE.PkgData>(json);
+            var pkgData = JsonConvert.DeserializeObject<Reflect_OBJ_INTERFACE.PkgData>(e.Data);
             OnMessage(pkgData);
         }
         void OnMessage(Reflect_OBJ_INTERFACE.PkgData pkgData)
@@ -487,8 +486,7 @@ namespace WSCF
                         logger.Error(String.Format("CALL_MethodInvoke({0}), 不是接口方法", rd.name));
                         break;
                     }
-                    Type type1 = obj.GetType();
-                    MethodInfo methodInfo = type1.GetMethod(rd.name);
+                    MethodInfo methodInfo = obj.GetType().GetMethod(rd.name);
                     ParameterInfo[] paramInfos = methodInfo.GetParameters();
                     object[] parameters = new object[paramInfos.Count()];
                     for (int i = 0; i < parameters.Count(); i++)
